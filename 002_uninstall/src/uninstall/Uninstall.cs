@@ -51,7 +51,7 @@ internal class Uninstall : InstallerWindow
             complete = true; SetStep(2); ClearBody();
             Heading.Text = "Đã gỡ EditPilot"; Subtitle.Text = "Plugin đã được gỡ khỏi ChatGPT.\nMở lại ChatGPT Desktop để cập nhật danh sách plugin.";
             AddDetail("Video và bộ nhớ vẫn còn", "Dữ liệu được giữ trong thư mục EditPilot\\projects.", 12);
-            AddText("Cài lại EditPilot khi bạn muốn tiếp tục dựng video.", 105, 66); Footer.Text = "Gỡ cài đặt hoàn tất."; Primary.Text = "Hoàn tất"; Secondary.Visible = false;
+            AddText("Cài lại EditPilot khi bạn muốn tiếp tục dựng video.", 105, 66, false); Footer.Text = "Gỡ cài đặt hoàn tất."; Primary.Text = "Hoàn tất"; Secondary.Visible = false;
             Environment.ExitCode = 0;
         }
         catch (Exception ex)
