@@ -1,3 +1,4 @@
+extern alias uninstall;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -102,5 +103,41 @@ public class JobTests
             Assert.Contains("Codex CLI", NewestLog("setup"));
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); Environment.ExitCode = 0; }
+    }
+
+    [Fact]
+    public void UninstallRemovesThePluginTheFilesAndTheWindowsEntry()
+    {
+        Install().Dispose();
+        using (var window = new uninstall::Uninstall(Root))
+        {
+            Press(window, window.Primary, () => window.Busy);
+            Assert.Equal("Đã gỡ EditPilot", window.Heading.Text);
+        }
+        Assert.False(Directory.Exists(Root));
+        Assert.Null(Registry.CurrentUser.OpenSubKey(WindowsInstall.RegistryPath));
+        Assert.DoesNotContain(Codex("plugin list", "installed"), p => (string)p["pluginId"] == "edit-pilot@editpilot-preview");
+        Assert.DoesNotContain(Codex("plugin marketplace list", "marketplaces"), m => (string)m["name"] == "editpilot-preview");
+        string codexHome = Environment.GetEnvironmentVariable("CODEX_HOME");
+        Assert.False(Directory.Exists(Path.Combine(codexHome, "plugins", "cache", "editpilot-preview")));
+        Assert.Contains("Plugin and marketplace removal verified.", NewestLog("uninstall"));
+    }
+
+    [Fact]
+    public void RemovalRefusesAnotherInstallationsMarkerAndWindowsEntry()
+    {
+        string mine = Path.Combine(Path.GetTempPath(), "editpilot-mine-" + Guid.NewGuid().ToString("N"));
+        string other = mine + "-other";
+        const string registryPath = "Software\\EditPilot.Tests";
+        Directory.CreateDirectory(mine); Directory.CreateDirectory(other);
+        WindowsInstall.WriteMarker(mine);
+        File.Copy(Path.Combine(mine, WindowsInstall.Marker), Path.Combine(other, WindowsInstall.Marker));
+        Assert.Contains("marker does not match", Assert.Throws<Exception>(() => WindowsInstall.DeleteInstallation(other, other)).Message);
+        Assert.True(File.Exists(Path.Combine(other, WindowsInstall.Marker)));
+
+        WindowsInstall.RegisterWindows(mine, registryPath);
+        Assert.Contains("different installation", Assert.Throws<Exception>(() => WindowsInstall.UnregisterWindows(other, registryPath)).Message);
+        WindowsInstall.UnregisterWindows(mine, registryPath);
+        Assert.Null(Registry.CurrentUser.OpenSubKey(registryPath));
     }
 }
