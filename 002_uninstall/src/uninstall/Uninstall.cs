@@ -45,7 +45,7 @@ internal class Uninstall : InstallerWindow
                 WindowsInstall.Log(logPath, "Plugin and marketplace removal verified.");
                 WindowsInstall.ClearPluginCache();
                 WindowsInstall.DeleteInstallation(target, WindowsInstall.DefaultRoot);
-                WindowsInstall.UnregisterWindows(target, "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\EditPilot");
+                WindowsInstall.UnregisterWindows(target, WindowsInstall.RegistryPath);
                 WindowsInstall.Log(logPath, "Installation files and Windows entry removed. Projects/memory retained.");
             });
             complete = true; SetStep(2); ClearBody();

@@ -35,7 +35,7 @@ class InstallerWindow : Form {
   sidebar.Controls.Add(new Label{Text="EditPilot",Bounds=new Rectangle(28,91,170,35),Font=new Font("Segoe UI",23,FontStyle.Bold),ForeColor=Color.White});
   sidebar.Controls.Add(new Label{Text="Dựng video trong\nChatGPT Desktop",Bounds=new Rectangle(30,140,165,56),ForeColor=Color.FromArgb(185,190,212),Font=new Font("Segoe UI",10),AutoSize=false});
   for(int i=0;i<3;i++){steps[i]=new Label{Bounds=new Rectangle(28,251+48*i,180,36),Padding=new Padding(0,7,0,0),Font=new Font("Segoe UI",10)};sidebar.Controls.Add(steps[i]);}
-  sidebar.Controls.Add(new Label{Text="PLUGIN CHO CHATGPT\n0.1.0-preview.4",Bounds=new Rectangle(30,525,180,52),ForeColor=Color.FromArgb(141,148,175),Font=new Font("Segoe UI",8)});
+  sidebar.Controls.Add(new Label{Text="PLUGIN CHO CHATGPT\n"+WindowsInstall.Version,Bounds=new Rectangle(30,525,180,52),ForeColor=Color.FromArgb(141,148,175),Font=new Font("Segoe UI",8)});
   Heading.SetBounds(252,40,512,72); Heading.Font=new Font("Segoe UI",22,FontStyle.Bold); Heading.ForeColor=Ink;
   Subtitle.SetBounds(254,119,506,54); Subtitle.ForeColor=Muted; Subtitle.Font=new Font("Segoe UI",10);
   Body.SetBounds(254,192,506,250);
@@ -176,7 +176,7 @@ class Setup : InstallerWindow {
   WindowsInstall.Log(logPath,"Plugin installed/enabled read-back verified.");
   Report("Hoàn tất đăng ký với Windows…",96);
   WindowsInstall.RemoveLegacy(target);
-  WindowsInstall.RegisterWindows(target,@"Software\Microsoft\Windows\CurrentVersion\Uninstall\EditPilot");
+  WindowsInstall.RegisterWindows(target,WindowsInstall.RegistryPath);
   WindowsInstall.Log(logPath,"Windows uninstall entry registered. Setup complete.");
  }
  internal static void Register(string target){WindowsInstall.Register(target);}
